@@ -23,7 +23,6 @@ using Umbraco.Framework.Persistence.Model.IO;
 using Umbraco.Hive;
 using Umbraco.Hive.ProviderGrouping;
 using Umbraco.Hive.RepositoryTypes;
-using Umbraco.Cms.Web.Mvc;
 using Umbraco.Framework.Persistence.Model.Attribution;
 using File = Umbraco.Framework.Persistence.Model.IO.File;
 

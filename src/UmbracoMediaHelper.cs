@@ -8,12 +8,8 @@ namespace zalraria.com.imagecropper
     using Umbraco.Cms.Web.EmbeddedViewEngine;
     using Umbraco.Framework;
     using Umbraco.Framework.Persistence.Model.IO;
-    using Umbraco.Framework.Context;
-    using Umbraco.Framework.Security;
-    using Umbraco.Framework.Discovery;
     using Umbraco.Hive.ProviderGrouping;
     using Umbraco.Hive.RepositoryTypes;
-    using Umbraco.Cms.Web.Standard.PropertyEditors.Media;
     using Umbraco.Hive;
 
     /// <summary>
