@@ -114,7 +114,6 @@ namespace Umbraco.Framework.Persistence.Model.Associations
         public TypedEntity Source { get; set; }
         public TypedEntity Destination { get; set; }
         public string Type { get; set; }
-        public int Ordinal { get; set; }
         public IEnumerable<RelationMetaDatum> MetaData { get; set; }
     }
 }

@@ -149,7 +149,7 @@ namespace Umbraco.Hive.RepositoryTypes
 
         public void AddRelation(TypedEntity source, TypedEntity destination, string relationType, int ordinal, params RelationMetaDatum[] metaData)
         {
-            var relation = new Relation { Source = source, Destination = destination, Type = relationType, Ordinal = ordinal, MetaData = metaData };
+            var relation = new Relation { Source = source, Destination = destination, Type = relationType, MetaData = metaData };
             _pending.Add(() =>
             {
                 lock (_relations)

@@ -115,15 +115,8 @@ namespace Umbraco.Cms.Web.Model.BackOffice.PropertyEditors
     [AttributeUsage(AttributeTargets.Class)]
     public class PropertyEditorAttribute : Attribute
     {
-        public PropertyEditorAttribute(string id, string name, string alias)
-        {
-            Id = id;
-            Name = name;
-            Alias = alias;
-        }
+        public PropertyEditorAttribute(string id, string name, string alias) { Alias = alias; }
 
-        public string Id { get; private set; }
-        public string Name { get; private set; }
         public string Alias { get; private set; }
     }
 
