@@ -57,12 +57,13 @@ namespace Example
         public static readonly HiveId MediaId = new HiveId("media://default/1"), PageId = new HiveId("content://default/2");
         private static object _preValues;
 
-        /// <summary>The property editor, found by its alias among the loaded assemblies.</summary>
+        /// <summary>The property editor's type, found once by its alias among the loaded assemblies.</summary>
+        private static readonly Type EditorType = AppDomain.CurrentDomain.GetAssemblies().Where(x => !x.IsDynamic).SelectMany(x => x.GetExportedTypes()).Single(
+            x => x.GetCustomAttributes(typeof(PropertyEditorAttribute), false).Cast<PropertyEditorAttribute>().Any(a => a.Alias == "zalraria.com.imagecropper"));
+
         private static dynamic CreateEditor()
         {
-            var type = AppDomain.CurrentDomain.GetAssemblies().Where(x => !x.IsDynamic).SelectMany(x => x.GetExportedTypes()).Single(
-                x => x.GetCustomAttributes(typeof(PropertyEditorAttribute), false).Cast<PropertyEditorAttribute>().Any(a => a.Alias == "zalraria.com.imagecropper"));
-            return Activator.CreateInstance(type, new BackOfficeRequestContext(DependencyResolver.Current.GetService<IUmbracoApplicationContext>()));
+            return Activator.CreateInstance(EditorType, new BackOfficeRequestContext(DependencyResolver.Current.GetService<IUmbracoApplicationContext>()));
         }
 
         public ActionResult Settings()
