@@ -156,9 +156,11 @@ namespace zalraria.com.imagecropper
                 //Bild laden um Originalwerte zu bekommen (Width, Height)
                 //das Bild muss auf dem Server ein zweites Mal geöffnet werden (sinnvoller wäre im System.Drawing.Image Objekt der media.cs 
                 //in der library schon die richtigen Werte zu haben (Width, Height)
-                Image img = Image.FromFile(HttpContext.Current.Server.MapPath(_imgUrl));
-                _imageWidth = img.Width.ToString();
-                _imageHeight = img.Height.ToString();
+                using (Image img = Image.FromFile(HttpContext.Current.Server.MapPath(_imgUrl)))
+                {
+                    _imageWidth = img.Width.ToString();
+                    _imageHeight = img.Height.ToString();
+                }
 
             }
             _javascriptDebug = "false";
@@ -317,22 +319,24 @@ namespace zalraria.com.imagecropper
                     //do what we need to do upon save - create the thumbnail
                     var cropName = CropName;
                     var serverPath = System.Web.HttpContext.Current.Server.MapPath(_imgUrl);
-                    var origImg = System.Drawing.Image.FromFile(serverPath);
-                    var cropRect = new Rectangle(CropX, CropY, CropWidth, CropHeight);
-                    System.IO.Path.GetExtension(_originalImageFile.Name).ToLower();
-                    String relativePath = "";
+                    using (var origImg = System.Drawing.Image.FromFile(serverPath))
+                    {
+                        var cropRect = new Rectangle(CropX, CropY, CropWidth, CropHeight);
+                        System.IO.Path.GetExtension(_originalImageFile.Name).ToLower();
+                        String relativePath = "";
 
-                    var valueString = _originalImageFile.Id.Value.ToString();
+                        var valueString = _originalImageFile.Id.Value.ToString();
 
-                    // The id value must contain a backslash, because the text before the first one
-                    // becomes the folder of the thumbnail. With no backslash, IndexOf returns -1
-                    // and Substring throws.
-                    var i = valueString.IndexOf('\\');
-                    relativePath = valueString.Substring(0, i);
+                        // The id value must contain a backslash, because the text before the first one
+                        // becomes the folder of the thumbnail. With no backslash, IndexOf returns -1
+                        // and Substring throws.
+                        var i = valueString.IndexOf('\\');
+                        relativePath = valueString.Substring(0, i);
 
-                    //create the thumbnail and add relation of thumbnail to original image
-                    //and add value containing the path
-                    CreateCropImage(uow, _originalImageFile, origImg, relativePath, cropName, cropRect, PreviewWidth, PreviewHeight, Boolean.Parse(AspectRatio));
+                        //create the thumbnail and add relation of thumbnail to original image
+                        //and add value containing the path
+                        CreateCropImage(uow, _originalImageFile, origImg, relativePath, cropName, cropRect, PreviewWidth, PreviewHeight, Boolean.Parse(AspectRatio));
+                    }
                     // The new file and its relation are committed only here. Leaving the using
                     // block without this call does not commit them.
                     uow.Complete();
