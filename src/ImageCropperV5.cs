@@ -82,7 +82,8 @@ namespace zalraria.com.imagecropper
             _aspectRatio = preValues.aspectRatio.ToString().ToLower();
             _position = preValues.position;
             // Spaces are removed because the crop name becomes part of the thumbnail file name.
-            _cropName = preValues.cropName.Replace(" ", string.Empty);
+            // A data type saved without a crop name gives an empty one.
+            _cropName = (preValues.cropName ?? string.Empty).Replace(" ", string.Empty);
             _quality = preValues.quality;
             _imageMediaPropertyAlias = preValues.imagePropertyAlias;
 

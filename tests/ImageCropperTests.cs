@@ -152,6 +152,7 @@ namespace Tests
                 Assert.Equal("display:none", model.PreviewStyle);
                 Assert.Equal("BigThumb", model.CropName);
                 Assert.Null(OpenEditor(HiveId.Empty, preValues).CropImageSrc);
+                Assert.Equal("", OpenEditor(media.Id, Settings(null, 200, 100)).CropName);
             });
         }
 
