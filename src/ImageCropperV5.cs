@@ -375,8 +375,13 @@ namespace zalraria.com.imagecropper
 
             // When no preview width is configured, the width is derived from the preview height so
             // the crop keeps its shape. For example, a 400x300 crop with PreviewHeight 150 gives
-            // destWidth = round(150*400/300) = 200.
-            if (PreviewWidth == 0)
+            // destWidth = round(150*400/300) = 200. With neither configured, the crop keeps its size.
+            if (PreviewWidth == 0 && PreviewHeight == 0)
+            {
+                destWidth = cropRect.Width;
+                destHeight = cropRect.Height;
+            }
+            else if (PreviewWidth == 0)
             {
                 ratio = ratio2;
                 destWidth = (int)Math.Round(((double)PreviewHeight * (double)cropRect.Width) / cropRect.Height);

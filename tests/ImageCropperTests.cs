@@ -194,6 +194,9 @@ namespace Tests
                     var relation = Assert.Single(files.Repositories.GetLazyChildRelations(new HiveId("storage://file-uploader/1\\photo.jpg"), FixedRelationTypes.ThumbnailRelationType));
                     Assert.Equal("Thumb", relation.MetaData.Single(x => x.Key == "size").Value);
                 }
+                Save(media.Id, Settings("Full", 0, 0), 10, 20, 200, 150);
+                using (var crop = Load("~/Media/1/photo_Full.jpg"))
+                    Assert.Equal(new Size(200, 150), crop.Size);
             });
         }
 
