@@ -523,15 +523,13 @@ namespace zalraria.com.imagecropper
 
         public override ImageCropperV5Model CreateEditorModel(ImageCropperV5PreValueModel preValues)
         {
-            var vals = preValues as ImageCropperV5PreValueModel;
-            var backofficeContext = _backOfficeRequestContext;
             // HiveId.Empty is passed when the surrounding editor has no content id, which makes
             // the model skip loading any image.
             var nodeId = this.GetContentModelValue((BasicContentEditorModel x) => x.Id, HiveId.Empty);
 
             return new ImageCropperV5Model(
-                vals,
-                backofficeContext,
+                preValues,
+                _backOfficeRequestContext,
                 nodeId,
                 this.GetContentPropertyValue((ContentProperty x) => x.Alias, ""));
         }
