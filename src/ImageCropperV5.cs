@@ -369,8 +369,8 @@ namespace zalraria.com.imagecropper
             // The two scale factors are derived here, but the bitmap size below comes only from
             // destWidth and destHeight. A zero crop width or height gives an infinite or NaN
             // ratio, not an exception, because this is floating-point division.
-            double ratio = (double)destWidth / (double)(cropRect.Width);
-            double ratio2 = (double)destHeight / (double)(cropRect.Height);
+            double ratio = (double)destWidth / cropRect.Width;
+            double ratio2 = (double)destHeight / cropRect.Height;
 
 
             // When no preview width is configured, the width is derived from the preview height so
@@ -384,12 +384,12 @@ namespace zalraria.com.imagecropper
             else if (PreviewWidth == 0)
             {
                 ratio = ratio2;
-                destWidth = (int)Math.Round(((double)PreviewHeight * (double)cropRect.Width) / cropRect.Height);
+                destWidth = (int)Math.Round((double)PreviewHeight * cropRect.Width / cropRect.Height);
             }
             else if (PreviewHeight == 0)
             {
                 ratio2 = ratio;
-                destHeight = (int)Math.Round(((double)PreviewWidth * (double)cropRect.Height) / cropRect.Width);
+                destHeight = (int)Math.Round((double)PreviewWidth * cropRect.Height / cropRect.Width);
             }
             else if (keepAspect)
             {
@@ -408,7 +408,7 @@ namespace zalraria.com.imagecropper
                 // The crop rectangle of the source is drawn over the whole bitmap, so the output
                 // is always destWidth x destHeight pixels whatever the crop size.
                 graphics.DrawImage(image, new Rectangle(0, 0, destWidth, destHeight),
-                    cropRect.X * 1, cropRect.Y * 1, cropRect.Width * 1, cropRect.Height * 1,
+                    cropRect.X, cropRect.Y, cropRect.Width, cropRect.Height,
                     GraphicsUnit.Pixel);
 
                 var imageCodecInfos = ImageCodecInfo.GetImageEncoders();
