@@ -430,11 +430,7 @@ namespace zalraria.com.imagecropper
 
                     var imageEncoderParameters = new EncoderParameters();
 
-                    // The Quality encoder parameter is built from a long value, so the int
-                    // pre-value is widened first.
-                    long qualityLong = _quality;
-
-                    imageEncoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, qualityLong);
+                    imageEncoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, _quality);
 
                     bmp.Save(outputStream, imageCodecInfo, imageEncoderParameters);
                     newFile.ContentBytes = outputStream.ToArray();
