@@ -352,18 +352,18 @@ namespace zalraria.com.imagecropper
 
 
 
-        private void CreateCropImage(IGroupUnit<IFileStore> uow, File original, Image image, string mediaId, string fileName,
+        private void CreateCropImage(IGroupUnit<IFileStore> uow, File original, Image image, string relativePath, string cropName,
                                            Rectangle cropRect, int destWidth, int destHeight, bool keepAspect)
         {
             var fileExtension = System.IO.Path.GetExtension(original.Name).ToLower();
             // The thumbnail name is the original name plus "_" plus the crop name, with a
             // lower-cased extension. For example, "photo.JPG" with crop name "Thumb" gives
             // "photo_Thumb.jpg".
-            var name = System.IO.Path.GetFileNameWithoutExtension(original.Name) + "_" + fileName + fileExtension;
+            var name = System.IO.Path.GetFileNameWithoutExtension(original.Name) + "_" + cropName + fileExtension;
             var newFile = new File
             {
 
-                RootedPath = mediaId + "/" + name
+                RootedPath = relativePath + "/" + name
             };
 
             // The two scale factors are derived here, but the bitmap size below comes only from
