@@ -369,8 +369,8 @@ namespace zalraria.com.imagecropper
             // The two scale factors are derived here, but the bitmap size below comes only from
             // destWidth and destHeight. A zero crop width or height gives an infinite or NaN
             // ratio, not an exception, because this is floating-point division.
-            double ratio = (double)destWidth / cropRect.Width;
-            double ratio2 = (double)destHeight / cropRect.Height;
+            double widthRatio = (double)destWidth / cropRect.Width;
+            double heightRatio = (double)destHeight / cropRect.Height;
 
 
             // When no preview width is configured, the width is derived from the preview height so
@@ -383,17 +383,17 @@ namespace zalraria.com.imagecropper
             }
             else if (PreviewWidth == 0)
             {
-                ratio = ratio2;
+                widthRatio = heightRatio;
                 destWidth = (int)Math.Round((double)PreviewHeight * cropRect.Width / cropRect.Height);
             }
             else if (PreviewHeight == 0)
             {
-                ratio2 = ratio;
+                heightRatio = widthRatio;
                 destHeight = (int)Math.Round((double)PreviewWidth * cropRect.Height / cropRect.Width);
             }
             else if (keepAspect)
             {
-                ratio2 = ratio;
+                heightRatio = widthRatio;
             }
 
 
