@@ -30,7 +30,8 @@ namespace zalraria.com.imagecropper
         /// USE: UmbracoMediaHelper.GetImageCropUrl(myHiveID, "uploadedFile", "specialCrop");
         /// </summary>
         public static string GetImageCropUrl(Umbraco.Framework.HiveId id, string propertyAlias, string cropName)
-        {var pageEntity = UmbracoHelper.GetEntiyByHiveId(id);
+        {
+            var pageEntity = UmbracoHelper.GetEntiyByHiveId(id);
 
             if (pageEntity == null)
                 return null;
@@ -114,7 +115,7 @@ namespace zalraria.com.imagecropper
                 {
                     {
                         //get the actual image object for this media id
-                        File mediaFile = RepositoryExtensions.Get<File>(fileRepo.Repositories, imageId);
+                        File mediaFile = fileRepo.Repositories.Get<File>(imageId);
 
                         if (mediaFile == null)
                             return null;
