@@ -113,32 +113,30 @@ namespace zalraria.com.imagecropper
                 // handles the lookup.
                 using (var fileRepo = umbCtx.Hive.OpenReader<IFileStore>(imageId.ToUri()))
                 {
+                    //get the actual image object for this media id
+                    File mediaFile = fileRepo.Repositories.Get<File>(imageId);
+
+                    if (mediaFile == null)
+                        return null;
+
+                    //if no crop is specified just return the url to this media image file
+                    if (!string.IsNullOrEmpty(cropName))
                     {
-                        //get the actual image object for this media id
-                        File mediaFile = fileRepo.Repositories.Get<File>(imageId);
-
-                        if (mediaFile == null)
-                            return null;
-
-                        //if no crop is specified just return the url to this media image file
-                        if (!string.IsNullOrEmpty(cropName))
-                        {
-                            //can try and get the crop from here
-                            var cropFile = fileRepo.Repositories
-                                .GetLazyChildRelations(imageId, Umbraco.Framework.Persistence.Model.Constants.FixedRelationTypes.ThumbnailRelationType)
-                                .SingleOrDefault(x => x.MetaData.Single(y => y.Key == "size").Value == cropName);
+                        //can try and get the crop from here
+                        var cropFile = fileRepo.Repositories
+                            .GetLazyChildRelations(imageId, Umbraco.Framework.Persistence.Model.Constants.FixedRelationTypes.ThumbnailRelationType)
+                            .SingleOrDefault(x => x.MetaData.Single(y => y.Key == "size").Value == cropName);
 
 
-                            // A named crop that is not found yields null, not the uncropped
-                            // original.
-                            mediaFile = cropFile != null && cropFile.Destination != null ? (File)cropFile.Destination : null;
-                        }
-
-                        if (mediaFile == null)
-                            return null;
-
-                        file = mediaFile;
+                        // A named crop that is not found yields null, not the uncropped
+                        // original.
+                        mediaFile = cropFile != null && cropFile.Destination != null ? (File)cropFile.Destination : null;
                     }
+
+                    if (mediaFile == null)
+                        return null;
+
+                    file = mediaFile;
                 }
             }
 
