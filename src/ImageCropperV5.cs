@@ -318,7 +318,6 @@ namespace zalraria.com.imagecropper
                 using (var uow = _hive.Create())
                 {
                     //do what we need to do upon save - create the thumbnail
-                    var cropName = CropName;
                     var serverPath = System.Web.HttpContext.Current.Server.MapPath(_imgUrl);
                     using (var origImg = System.Drawing.Image.FromFile(serverPath))
                     {
@@ -336,7 +335,7 @@ namespace zalraria.com.imagecropper
 
                         //create the thumbnail and add relation of thumbnail to original image
                         //and add value containing the path
-                        CreateCropImage(uow, _originalImageFile, origImg, relativePath, cropName, cropRect, PreviewWidth, PreviewHeight, Boolean.Parse(AspectRatio));
+                        CreateCropImage(uow, _originalImageFile, origImg, relativePath, CropName, cropRect, PreviewWidth, PreviewHeight, Boolean.Parse(AspectRatio));
                     }
                     // The new file and its relation are committed only here. Leaving the using
                     // block without this call does not commit them.
